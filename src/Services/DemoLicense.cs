@@ -99,7 +99,7 @@ internal sealed class DemoLicense
         using var body=new StringContent(JsonSerializer.Serialize(new{app=AppId,device,nonce,action=string.IsNullOrWhiteSpace(code)?"trial":"redeem",code=code?.Trim()}),Encoding.UTF8,"application/json");
         using var response=await client.PostAsync(Endpoint,body,token).ConfigureAwait(false);
         if(response.Content.Headers.ContentLength>16384)throw new InvalidDataException("Activatieantwoord te groot.");
-        await using var stream=await response.Content.ReadAsStreamAsync(token).ConfigureAwait(false);using var bytes=new MemoryStream();var buffer=new byte[4096];int read;
+        using var stream=await response.Content.ReadAsStreamAsync(token).ConfigureAwait(false);using var bytes=new MemoryStream();var buffer=new byte[4096];int read;
         // This limit applies even when Content-Length is absent or wrong, and it matches the
         // envelope limit in Verify.
         while((read=await stream.ReadAsync(buffer,token).ConfigureAwait(false))>0){if(bytes.Length+read>16384)throw new InvalidDataException("Activatieantwoord te groot.");bytes.Write(buffer,0,read);}

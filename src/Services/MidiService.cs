@@ -4,8 +4,6 @@ using System.Runtime.InteropServices;
 using Zallalia.JinglePlayer.Models;
 namespace Zallalia.JinglePlayer.Services;
 public sealed record MidiDevice(string Key,string Name,int Index){public override string ToString()=>Name;}
-public interface IMidiBackend{IReadOnlyList<MidiDevice>Devices();IMidiInput?Open(int index);}
-public interface IMidiInput:IDisposable{event Action<int>? Message;event Action? Fault;void Start();}
 public sealed class WindowsMidiBackend:IMidiBackend
 {
     /// <summary>

@@ -31,7 +31,7 @@ internal sealed class RemotePairing
     /// <summary>
     /// Expiry values are clock milliseconds; the default clock is Environment.TickCount64.
     /// </summary>
-    internal static readonly Srp6Group Group = Srp6StandardGroups.rfc5054_2048; private readonly string fingerprint; private readonly Func<long> clock; private long expires; private int remaining; private readonly object gate = new();
+    internal static readonly Srp6Group Group = Org.BouncyCastle.Tls.Crypto.Srp6StandardGroups.rfc5054_2048; private readonly string fingerprint; private readonly Func<long> clock; private long expires; private int remaining; private readonly object gate = new();
     private readonly Dictionary<string, (Srp6Server Server, long Expires)> attempts = [];
     public string Code { get; private set; } = "";
     public RemotePairing(string fingerprint, Func<long>? clock = null) => (this.fingerprint, this.clock) = (fingerprint, clock ?? (() => Environment.TickCount64));

@@ -352,7 +352,7 @@ internal sealed class MainForm : Form, IMessageFilter
                 // Below 900 logical pixels, scaled by DPI, four columns are used. At 144 DPI the
                 // threshold is 1350 px. Rows become 24 / columns, so 4 rows for 6 columns and 6
                 // rows for 4.
-                var columns = grid.ClientSize.Width < 900 * DeviceDpi / 96 ? 4 : 6;
+                var columns = grid.ClientSize.Width < 900 * Compat.Dpi(this) / 96 ? 4 : 6;
                 if (grid.ColumnCount == columns) return;
                 grid.SuspendLayout(); grid.ColumnCount = columns; grid.RowCount = 24 / columns;
                 grid.ColumnStyles.Clear(); grid.RowStyles.Clear();
@@ -363,9 +363,9 @@ internal sealed class MainForm : Form, IMessageFilter
                 foreach (CartControl view in grid.Controls.Cast<CartControl>().OrderBy(c => c.Number).ToArray()) grid.SetCellPosition(view, new TableLayoutPanelCellPosition((view.Number - 1) % columns, (view.Number - 1) / columns));
                 // The minimum height is rows × 124 px, DPI-scaled, so 6 rows need 744 px at 96
                 // DPI. Otherwise the page scrolls.
-                grid.Height = Math.Max(page.ClientSize.Height, grid.RowCount * 124 * DeviceDpi / 96); grid.ResumeLayout();
+                grid.Height = Math.Max(page.ClientSize.Height, grid.RowCount * 124 * Compat.Dpi(this) / 96); grid.ResumeLayout();
             };
-            page.Resize += (_, _) => grid.Height = Math.Max(page.ClientSize.Height, grid.RowCount * 124 * DeviceDpi / 96);
+            page.Resize += (_, _) => grid.Height = Math.Max(page.ClientSize.Height, grid.RowCount * 124 * Compat.Dpi(this) / 96);
             page.Controls.Add(grid); tabs.TabPages.Add(page);
             if (bank.Id == selected) tabs.SelectedTab = page;
         }
@@ -532,7 +532,7 @@ internal sealed class MainForm : Form, IMessageFilter
     private void MoveBank(int direction)
     {
         if (tabs.SelectedTab?.Tag is not Bank bank) return;
-        var index = profile.Banks.IndexOf(bank), target = index + direction; if (target < 0 || target >= profile.Banks.Count) return;
+        var index = profile.Banks.IndexOf(bank); var target = index + direction; if (target < 0 || target >= profile.Banks.Count) return;
         profile.Banks.RemoveAt(index); profile.Banks.Insert(target, bank); RebuildBanks(bank.Id); Changed();
     }
     private void DeleteBank()
@@ -654,7 +654,7 @@ internal sealed class MainForm : Form, IMessageFilter
         // Ctrl+A inside the playlist is left to the playlist, for select-all.
         if (playlistView.ContainsFocus && keys == Keys.A && ModifierKeys == Keys.Control) return false;
         // Bit 30 of lParam is set when the key was already down, so the press is an auto-repeat.
-        return DispatchHotkey(keys | ModifierKeys, (m.LParam & (1L << 30)) != 0);
+        return DispatchHotkey(keys | ModifierKeys, (m.LParam.ToInt64() & (1L << 30)) != 0);
     }
     internal bool DispatchHotkey(Keys keys, bool repeated)
     {
@@ -767,7 +767,7 @@ internal sealed class MainForm : Form, IMessageFilter
     }
 
     private Task CheckUpdatesQuietly() => Task.CompletedTask;
-    private bool UpdateAudioBusy() => loading.Count > 0 || playlist.Loading || playlist.Playback.State is PlaylistAudioState.Playing or PlaylistAudioState.Loading ||
+    private bool UpdateAudioBusy() => loading.Count > 0 || playlist.Loading || playlist.Playback.State is PlaylistAudioState.Playing ||
         profile.Banks.SelectMany(b => b.Carts).Any(c => audio.IsPlaying(c.Id));
     private void ShowUpdates()
     {
