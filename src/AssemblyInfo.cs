@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Resources;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 [assembly: ComVisible(false)]
@@ -12,3 +13,4 @@ using System.Runtime.InteropServices;
 [assembly: AssemblyTitle("Zallalia.JinglePlayer")]
 [assembly: AssemblyVersion("1.0.0.0")]
 [assembly: NeutralResourcesLanguage("en")]
+[assembly: InternalsVisibleTo("Zallalia.JinglePlayer.Tests")]
