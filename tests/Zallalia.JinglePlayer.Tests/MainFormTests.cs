@@ -1,0 +1,85 @@
+using NAudio.Wave;
+using Zallalia.JinglePlayer.Audio;
+using Zallalia.JinglePlayer.Models;
+using Zallalia.JinglePlayer.Services;
+using Zallalia.JinglePlayer.UI;
+
+namespace Zallalia.JinglePlayer.Tests;
+
+public sealed class MainFormTests : IDisposable
+{
+    private sealed class Sink : IWavePlayer
+    {
+        public float Volume { get; set; }
+        public PlaybackState PlaybackState { get; private set; }
+        public WaveFormat OutputWaveFormat => WaveFormat.CreateIeeeFloatWaveFormat(48_000, 2);
+        public event EventHandler<StoppedEventArgs>? PlaybackStopped { add { } remove { } }
+        public void Init(IWaveProvider provider) { }
+        public void Play() => PlaybackState = PlaybackState.Playing;
+        public void Pause() { }
+        public void Stop() => PlaybackState = PlaybackState.Stopped;
+        public void Dispose() { }
+    }
+
+    private readonly string folder = Path.Combine(Path.GetTempPath(), "zjp-form-" + Guid.NewGuid().ToString("N"));
+    private readonly Profile profile = new() { ConfirmDelete = false, AutoSave = false };
+    private readonly AudioEngine audio = new(new Sink());
+    private readonly MainForm form;
+
+    public MainFormTests()
+    {
+        profile.Banks.RemoveRange(2, 4);
+        form = new MainForm(profile, new ProfileStore(folder), null, audio);
+        form.Show();
+    }
+
+    public void Dispose() { form.Dispose(); if (Directory.Exists(folder)) Directory.Delete(folder, true); }
+
+    private static IEnumerable<Control> All(Control control) => control.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
+    private void Click(string caption) => All(form).OfType<Button>().First(b => b.Text == caption).PerformClick();
+    private TabControl Tabs => All(form).OfType<TabControl>().Single();
+
+    [Fact]
+    public void BanksMoveAndTheLastOneStays()
+    {
+        var first = profile.Banks[0];
+        Click("→");
+        Assert.Same(first, profile.Banks[1]);
+        Assert.Same(first, Tabs.SelectedTab!.Tag);
+        Click("←"); Click("←");
+        Assert.Same(first, profile.Banks[0]);
+        Click("Bank verwijderen");
+        Assert.Equal(["Sweepers"], profile.Banks.Select(b => b.Name));
+        Click("Bank verwijderen");
+        Assert.Single(profile.Banks);
+        Assert.Contains(All(form).OfType<Label>(), l => l.Text == "Er moet minimaal één bank blijven.");
+    }
+
+    [Fact]
+    public void HotkeyTriggersItsCartOnceAndCountsInTheTab()
+    {
+        var cart = profile.Banks[1].Carts[4];
+        cart.FilePath = Path.Combine(folder, "tone.wav"); cart.Hotkey = (int)(Keys.Control | Keys.J);
+        Directory.CreateDirectory(folder);
+        using (var writer = new WaveFileWriter(cart.FilePath, new WaveFormat(44_100, 16, 1))) writer.Write(new byte[88_200], 0, 88_200);
+        audio.LoadAsync(cart).GetAwaiter().GetResult();
+
+        Assert.False(form.DispatchHotkey(Keys.Control | Keys.K, false));
+        Assert.True(form.DispatchHotkey(Keys.Control | Keys.J, true));
+        Assert.False(audio.IsPlaying(cart.Id));
+        Assert.True(form.DispatchHotkey(Keys.Control | Keys.J, false));
+        Assert.True(audio.IsPlaying(cart.Id));
+        Assert.Equal("Sweepers (1)", Tabs.TabPages[1].Text);
+    }
+
+    [Fact]
+    public void GridTurnsToFourColumnsWhenNarrow()
+    {
+        var grid = All(form).OfType<TableLayoutPanel>().First(g => g.Controls.OfType<CartControl>().Any());
+        Assert.Equal(6, grid.ColumnCount);
+        form.Width = 1100;
+        Application.DoEvents();
+        Assert.Equal((4, 6), (grid.ColumnCount, grid.RowCount));
+        Assert.Equal(new TableLayoutPanelCellPosition(2, 1), grid.GetCellPosition(grid.Controls.OfType<CartControl>().Single(c => c.Number == 7)));
+    }
+}
