@@ -120,7 +120,8 @@ public sealed class ProppFrexxClient:IDisposable
     }
    // Unterminated input is capped at about 16 KB plus one read.
    if(pending.Count>16384)throw new IOException("Antwoord te groot.");
-   int n=await stream.ReadAsync(buffer,token).ConfigureAwait(false);
+   // net48's NetworkStream checks the token only before a read starts, so the wait is bounded instead.
+   int n=await stream.ReadAsync(buffer,token).AsTask().WaitAsync(token).ConfigureAwait(false);
    if(n==0)throw new IOException("Verbinding verbroken.");
    pending.AddRange(buffer.Take(n));
   }
