@@ -22,6 +22,8 @@ internal sealed class EditorDialog : Form
         var cancel = Theme.Button("Annuleren", () => DialogResult = DialogResult.Cancel, accent: false);
         buttons.Controls.AddRange([save, cancel]); AcceptButton = save; CancelButton = cancel;
         Controls.Add(fields); Controls.Add(buttons); Theme.Apply(this);
+        // Mono's WinForms sizes an AutoSize form to no width; the rows' own height is set once they are all added.
+        Load += (_, _) => { AutoSize = false; ClientSize = new Size(ClientSize.Width, fields.PreferredSize.Height + buttons.PreferredSize.Height); };
     }
     public T Add<T>(string label, T control) where T : Control
     {
