@@ -1,3 +1,0 @@
-// TEMPORARY skeleton: replaced by the real stand-in file.
-namespace NAudio.Midi { public class MidiInCapabilities { public string Manufacturer => ""; public int ProductId => 0; public string ProductName => ""; } public class MidiInMessageEventArgs : EventArgs { public int RawMessage { get; } }
-  public class MidiIn : IDisposable { public static int NumberOfDevices => 0; public static MidiInCapabilities DeviceInfo(int i) => new(); public MidiIn(int i) {} public event EventHandler<MidiInMessageEventArgs>? MessageReceived; public event EventHandler<MidiInMessageEventArgs>? ErrorReceived; public void Start() {} public void Stop() {} public void Dispose() {} } }
