@@ -92,8 +92,8 @@ public sealed class MidiTests
         public IMidiInput Open(int index) { Interlocked.Increment(ref Opens); return Input = new FakeInput(); }
     }
 
-    [Fact]
-    public void BackendMessagesReachTryReadAndStaleOnesAreDropped()
+    /// <summary>Runs check on a MidiService connected to a fake backend's device "Pad".</summary>
+    private static void Connected(Action<FakeBackend, MidiService> check)
     {
         var folder = TempFolder(); var backend = new FakeBackend();
         using var log = new IntegrationLog(folder); var service = new MidiService(log, backend);
@@ -101,39 +101,37 @@ public sealed class MidiTests
         {
             service.Configure(true, "k");
             Assert.True(SpinWait.SpinUntil(() => service.Status == "Verbonden: Pad", 5000));
-            backend.Input!.Send(0x7F3C90);
-            Assert.True(service.TryRead(out var raw));
-            Assert.Equal(0x7F3C90, raw);
-            var epoch = service.ConnectionEpoch;
-            backend.Input.Send(0x7F3D90); Thread.Sleep(600);
-            Assert.False(service.TryRead(out _));
-            Assert.Equal(epoch + 1, service.ConnectionEpoch);
-            backend.Input.Send(0x7F3E90); service.Configure(true, "k");
-            Assert.False(service.TryRead(out _));
+            check(backend, service);
         }
         finally { service.Dispose(); Delete(folder); }
     }
 
     [Fact]
-    public void DeviceThatDisappearsOrFailsIsReopened()
+    public void BackendMessagesReachTryReadAndStaleOnesAreDropped() => Connected((backend, service) =>
     {
-        var folder = TempFolder(); var backend = new FakeBackend();
-        using var log = new IntegrationLog(folder); var service = new MidiService(log, backend);
-        try
-        {
-            service.Configure(true, "k");
-            Assert.True(SpinWait.SpinUntil(() => service.Status == "Verbonden: Pad", 5000));
-            var first = backend.Input!;
-            backend.Present = false;
-            Assert.True(SpinWait.SpinUntil(() => service.Status == "MIDI-apparaat niet beschikbaar; opnieuw zoeken...", 5000));
-            Assert.True(first.Disposed);
-            backend.Present = true;
-            Assert.True(SpinWait.SpinUntil(() => service.Status == "Verbonden: Pad", 5000));
-            backend.Input!.Fail();
-            Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref backend.Opens) == 3, 5000));
-        }
-        finally { service.Dispose(); Delete(folder); }
-    }
+        backend.Input!.Send(0x7F3C90);
+        Assert.True(service.TryRead(out var raw));
+        Assert.Equal(0x7F3C90, raw);
+        var epoch = service.ConnectionEpoch;
+        backend.Input.Send(0x7F3D90); Thread.Sleep(600);
+        Assert.False(service.TryRead(out _));
+        Assert.Equal(epoch + 1, service.ConnectionEpoch);
+        backend.Input.Send(0x7F3E90); service.Configure(true, "k");
+        Assert.False(service.TryRead(out _));
+    });
+
+    [Fact]
+    public void DeviceThatDisappearsOrFailsIsReopened() => Connected((backend, service) =>
+    {
+        var first = backend.Input!;
+        backend.Present = false;
+        Assert.True(SpinWait.SpinUntil(() => service.Status == "MIDI-apparaat niet beschikbaar; opnieuw zoeken...", 5000));
+        Assert.True(first.Disposed);
+        backend.Present = true;
+        Assert.True(SpinWait.SpinUntil(() => service.Status == "Verbonden: Pad", 5000));
+        backend.Input!.Fail();
+        Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref backend.Opens) == 3, 5000));
+    });
 
     private static IEnumerable<Control> All(Control control) => control.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
 
