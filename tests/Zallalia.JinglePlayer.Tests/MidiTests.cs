@@ -143,10 +143,8 @@ public sealed class MidiTests
         {
             var store = new ProfileStore(folder); var profile = store.Load(out _);
             profile.Midi = new() { Enabled = true, Mappings = [Map(ControlChange, 7, 100, action: PlayerAction.NextBank)] };
-            // MainForm is internal and the program grants the tests no access (see report), so it is reached by reflection.
-            var type = typeof(ProfileStore).Assembly.GetType("Zallalia.JinglePlayer.UI.MainForm")!;
-            using var form = (Form)Activator.CreateInstance(type, profile, store, null, null, null)!;
-            void HandleMidi(int raw) => type.GetMethod("HandleMidi", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(form, [raw]);
+            using var form = new Zallalia.JinglePlayer.UI.MainForm(profile, store, null);
+            void HandleMidi(int raw) => form.HandleMidi(raw);
             var tabs = All(form).OfType<TabControl>().Single(t => t.SelectedTab?.Tag is Bank);
             HandleMidi(0x6407B0);
             Assert.Same(profile.Banks[1], tabs.SelectedTab!.Tag);
