@@ -60,7 +60,7 @@ internal sealed partial class AndroidRemoteServer : IDisposable
         var identity=RemoteIdentityStore.Read(identityPath);
         if(identity is null)
         {
-            using var rsa=RSA.Create(2048);
+            using var rsa=new RSACryptoServiceProvider(2048);
             var request=new CertificateRequest("CN=Zallalia Remote",rsa,HashAlgorithmName.SHA256,RSASignaturePadding.Pkcs1);
             request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature,true));
             // This OID marks the certificate for TLS server authentication.

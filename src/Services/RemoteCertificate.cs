@@ -13,14 +13,13 @@ namespace Zallalia.JinglePlayer.Services;
 /// The members of CertificateRequest that AndroidRemoteServer calls, built with BouncyCastle: Mono lacks the framework
 /// class, and Mono cannot read back what X509Certificate2.Export(Pfx) writes there. Same code on Windows and Mono.
 /// </summary>
-internal sealed class CertificateRequest(string subject, RSA key, HashAlgorithmName hash, RSASignaturePadding padding)
+internal sealed class CertificateRequest(string subject, RSA key, HashAlgorithmName hash, RSASignaturePadding _)
 {
     public List<System.Security.Cryptography.X509Certificates.X509Extension> CertificateExtensions { get; } = [];
 
     /// <summary>A self-signed certificate (PKCS#1 padding) whose Export(Pfx) is a PKCS#12 with the key under an empty password.</summary>
     public X509Certificate2 CreateSelfSigned(DateTimeOffset notBefore, DateTimeOffset notAfter)
     {
-        if (padding != RSASignaturePadding.Pkcs1) throw new NotSupportedException(padding.ToString());
         var pair = DotNetUtilities.GetRsaKeyPair(key);
         var generator = new X509V3CertificateGenerator();
         generator.SetSerialNumber(new Org.BouncyCastle.Math.BigInteger(1, RandomNumberGenerator.GetBytes(16)));
