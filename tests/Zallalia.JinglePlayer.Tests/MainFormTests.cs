@@ -82,4 +82,26 @@ public sealed class MainFormTests : IDisposable
         Assert.Equal((4, 6), (grid.ColumnCount, grid.RowCount));
         Assert.Equal(new TableLayoutPanelCellPosition(2, 1), grid.GetCellPosition(grid.Controls.OfType<CartControl>().Single(c => c.Number == 7)));
     }
+
+    [Fact]
+    public void CartMenuEmptiesTheCart()
+    {
+        var cart = profile.Banks[0].Carts[2];
+        cart.Name = "Weg"; cart.FilePath = "/nergens.wav"; cart.Hotkey = (int)Keys.F3; cart.Volume = .5f;
+        var view = All(form).OfType<CartControl>().Single(v => v.Cart == cart);
+        view.ContextMenuStrip!.Items.Cast<ToolStripItem>().Single(i => i.Text == "Cart leegmaken").PerformClick();
+        Assert.Equal(("", "", 0, 1f), (cart.Name, cart.FilePath, cart.Hotkey, cart.Volume));
+    }
+
+    [Fact]
+    public void MuteAndMasterSlider()
+    {
+        Click("Mute");
+        Assert.True(profile.Muted);
+        Click("UNMUTE");
+        Assert.False(profile.Muted);
+        All(form).OfType<TrackBar>().Single().Value = 35;
+        Assert.Equal(.35f, profile.MasterVolume);
+        Assert.Contains(All(form).OfType<Label>(), l => l.Text == "MASTER 35%");
+    }
 }
