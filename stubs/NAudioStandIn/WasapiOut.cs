@@ -24,7 +24,7 @@ public class WasapiOut : IWavePlayer
     public WaveFormat OutputWaveFormat => source!.WaveFormat;
     public event EventHandler<StoppedEventArgs>? PlaybackStopped;
     /// <summary>Not called by the player.</summary>
-    public float Volume { get => 1; set => throw new NotSupportedException(); }
+    public float Volume { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
 
     public void Init(IWaveProvider waveProvider)
     {
@@ -36,7 +36,6 @@ public class WasapiOut : IWavePlayer
     public void Play()
     {
         if (PlaybackState == PlaybackState.Playing) return;
-        if (source is null) throw new InvalidOperationException("Init must be called before Play.");
         stopRequested.Reset();
         PlaybackState = PlaybackState.Playing;
         thread = new Thread(Run) { IsBackground = true, Name = "WasapiOut stand-in" };
