@@ -104,4 +104,20 @@ public sealed class MainFormTests : IDisposable
         Assert.Equal(.35f, profile.MasterVolume);
         Assert.Contains(All(form).OfType<Label>(), l => l.Text == "MASTER 35%");
     }
+
+    [Fact]
+    public void PlusOnALoadedCartAddsItToThePlaylist()
+    {
+        var cart = profile.Banks[0].Carts[0];
+        cart.FilePath = Path.Combine(AppContext.BaseDirectory, "Assets", "Jingles", "Zallalia punt NL.mp3");
+        audio.LoadAsync(cart).GetAwaiter().GetResult();
+        var plus = All(form).OfType<CartControl>().Single(v => v.Cart == cart).Controls.OfType<Button>().Single();
+        for (var i = 0; i < 300 && !plus.Visible; i++) { Application.DoEvents(); Thread.Sleep(10); }
+        Assert.Equal("+", plus.Text);
+        plus.PerformClick();
+        Assert.Equal("✓", plus.Text);
+        Assert.Contains(All(form).OfType<Label>(), l => l.Text == "Playlist (1)");
+        for (var i = 0; i < 300 && plus.Text != "+"; i++) { Application.DoEvents(); Thread.Sleep(10); }
+        Assert.Equal("+", plus.Text);
+    }
 }
