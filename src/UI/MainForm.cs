@@ -43,6 +43,7 @@ internal sealed class MainForm : Form, IMessageFilter
     private bool dirty;
     private bool closing;
     private int modalDepth;
+    private Keys heldKey;
     private int midiEpoch;
     private string? outputStartupWarning;
     private AndroidRemoteServer? androidRemote;
@@ -643,8 +644,9 @@ internal sealed class MainForm : Form, IMessageFilter
     public bool PreFilterMessage(ref Message m)
     {
         // Only WM_KEYDOWN (0x100) and WM_SYSKEYDOWN (0x104) are handled. The system variant is
-        // included so Alt+letter hotkeys arrive here too. Every other message passes through
-        // untouched.
+        // included so Alt+letter hotkeys arrive here too. Key-ups only end a held key. Every other
+        // message passes through untouched.
+        if (m.Msg is 0x101 or 0x105 && (Keys)m.WParam == heldKey) heldKey = Keys.None;
         if (m.Msg != 0x100 && m.Msg != 0x104) return false;
         var keys = (Keys)m.WParam;
         // Escape stops everything and is consumed before the modal and focus checks. It therefore
@@ -653,8 +655,10 @@ internal sealed class MainForm : Form, IMessageFilter
         if (modalDepth > 0 || ActiveForm != this) return false;
         // Ctrl+A inside the playlist is left to the playlist, for select-all.
         if (playlistView.ContainsFocus && keys == Keys.A && ModifierKeys == Keys.Control) return false;
-        // Bit 30 of lParam is set when the key was already down, so the press is an auto-repeat.
-        return DispatchHotkey(keys | ModifierKeys, (m.LParam.ToInt64() & (1L << 30)) != 0);
+        // A key that is down again before its key-up is an auto-repeat. (Bit 30 of lParam tells the
+        // same on Windows, but Mono sets it on every press.)
+        var repeated = keys == heldKey; heldKey = keys;
+        return DispatchHotkey(keys | ModifierKeys, repeated);
     }
     internal bool DispatchHotkey(Keys keys, bool repeated)
     {
