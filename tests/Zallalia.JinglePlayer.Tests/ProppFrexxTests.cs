@@ -104,10 +104,11 @@ public sealed class ProppFrexxTests : IDisposable
         Assert.False(await service.TestStandbyAsync(settings, 1, default));
         Assert.Equal("De proefperiode is niet actief.", service.LastTestResponse);
         allowed = true;
+        Assert.True(await service.TestStandbyAsync(settings, 1, default));
         followUp.Arm(Guid.NewGuid(), null, "standby-2");
         var voice = Voice(); followUp.Arm(Guid.NewGuid(), voice, "standby-1-play"); followUp.Tick(End(voice) + 40);
-        Until(() => received.Count == 4);
-        Assert.Equal(["AUTHORIZATION geheim42", "PING ", "STANDBY_PLAYPAUSE 2", "STANDBY_PLAY 1"], received);
+        Until(() => received.Count == 5);
+        Assert.Equal(["AUTHORIZATION geheim42", "PING ", "STANDBY_PLAYPAUSE 1", "STANDBY_PLAYPAUSE 2", "STANDBY_PLAY 1"], received);
     }
 
     [Fact]
