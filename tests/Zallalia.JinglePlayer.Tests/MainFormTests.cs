@@ -120,4 +120,18 @@ public sealed class MainFormTests : IDisposable
         for (var i = 0; i < 300 && plus.Text != "+"; i++) { Application.DoEvents(); Thread.Sleep(10); }
         Assert.Equal("+", plus.Text);
     }
+
+    [Fact]
+    public void ChangesAutosaveAndTheStartBankOpensNextTime()
+    {
+        profile.AutoSave = true;
+        profile.StartBankId = profile.Banks[0].Id;
+        Click("→");
+        var file = Path.Combine(folder, "profile.json");
+        for (var i = 0; i < 200 && !File.Exists(file); i++) { Application.DoEvents(); Thread.Sleep(10); }
+        var saved = new ProfileStore(folder).Load(out _);
+        Assert.Equal(["Sweepers", "Station IDs"], saved.Banks.Select(b => b.Name));
+        using var next = new MainForm(saved, new ProfileStore(folder), null, new AudioEngine(new Sink()));
+        Assert.Equal("Station IDs", All(next).OfType<TabControl>().Single().SelectedTab!.Text);
+    }
 }
