@@ -16,7 +16,7 @@ internal sealed class PlaylistView : UserControl
     private readonly Action<string> report;
     private readonly ListView list = new() { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, HideSelection = false, MultiSelect = true, AllowDrop = true, BorderStyle = BorderStyle.None, BackColor = Theme.Panel, ForeColor = Theme.Text };
     private readonly Label time = new() { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(6, 0, 0, 0), Text = "0:00 / 0:00" };
-    private readonly CheckBox autoPlay = new() { Text = "AutoPlay", AutoSize = true, Margin = new Padding(8, 11, 0, 0) };
+    private readonly CheckBox autoPlay = new() { Text = "AutoPlay", Dock = DockStyle.Right, AutoSize = true };
     /// <summary>
     /// Set while the view itself changes the list or checkbox, so those changes are not sent back to
     /// the controller.
@@ -28,6 +28,11 @@ internal sealed class PlaylistView : UserControl
         this.playlist = playlist; this.runDialog = runDialog; this.confirm = confirm; this.report = report;
         Dock = DockStyle.Fill; BackColor = Theme.Background; ForeColor = Theme.Text;
         list.Columns.Add("Titel", 170); list.Columns.Add("Duur", 60); list.Columns.Add("Status", 110);
+        list.Resize += (_, _) => list.Columns[2].Width = Math.Max(110, list.ClientSize.Width - 230);
+        // Drawn by the view, as Mono's selection colours are unreadable on the dark rows.
+        list.OwnerDraw = true;
+        list.DrawColumnHeader += (_, e) => { using var back = new SolidBrush(Theme.Background); e.Graphics.FillRectangle(back, e.Bounds); TextRenderer.DrawText(e.Graphics, e.Header.Text, list.Font, e.Bounds, Theme.Muted, TextFormatFlags.VerticalCenter); };
+        list.DrawSubItem += (_, e) => { using var back = new SolidBrush(e.Item.Selected ? Theme.Accent : Theme.Panel); e.Graphics.FillRectangle(back, e.Bounds); TextRenderer.DrawText(e.Graphics, e.SubItem.Text, list.Font, e.Bounds, Theme.Text, TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis); };
         var top = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
         top.Controls.AddRange([
             Theme.Button("+ Bestanden", () => { if (Ask(new OpenFileDialog { Filter = "Audio (WAV, MP3)|*.wav;*.mp3", Multiselect = true }) is { } files) Do(() => playlist.AddFilesAsync(files)); }),
@@ -38,9 +43,9 @@ internal sealed class PlaylistView : UserControl
             Theme.Button("Pauze", () => Do(playlist.Pause)), Theme.Button("Stop", () => Do(playlist.Stop)), Theme.Button("Volgende", () => Do(() => playlist.MoveAsync(1)))]);
         var bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
         bottom.Controls.AddRange([Theme.Button("↑", () => Shift(-1)), Theme.Button("↓", () => Shift(1)), Theme.Button("Verwijderen", () => Do(() => playlist.Remove(SelectedIds()))),
-            Theme.Button("Wissen", () => { if (confirm("De hele playlist wissen?")) Do(playlist.Clear); }), autoPlay]);
+            Theme.Button("Wissen", () => { if (confirm("De hele playlist wissen?")) Do(playlist.Clear); })]);
         var clock = new Panel { Dock = DockStyle.Bottom, Height = 30 };
-        clock.Controls.Add(time);
+        clock.Controls.Add(time); clock.Controls.Add(autoPlay);
         Controls.Add(list); Controls.Add(top); Controls.Add(clock); Controls.Add(bottom);
         autoPlay.CheckedChanged += (_, _) => { if (!quiet) Do(() => playlist.SetAutoPlay(autoPlay.Checked)); };
         // Choosing rows selects the focused one in the controller, or else the first chosen.
