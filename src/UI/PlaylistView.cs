@@ -31,6 +31,8 @@ internal sealed class PlaylistView : UserControl
         list.Resize += (_, _) => list.Columns[2].Width = Math.Max(110, list.ClientSize.Width - 230);
         // Drawn by the view, as Mono's selection colours are unreadable on the dark rows.
         list.OwnerDraw = true;
+        // Mono loses the column header when rows change while the panel is hidden; rebuilding once it shows restores it.
+        list.VisibleChanged += (_, _) => { if (list.Visible) Rebuild(); };
         list.DrawColumnHeader += (_, e) => { using var back = new SolidBrush(Theme.Background); e.Graphics.FillRectangle(back, e.Bounds); TextRenderer.DrawText(e.Graphics, e.Header.Text, list.Font, e.Bounds, Theme.Muted, TextFormatFlags.VerticalCenter); };
         list.DrawSubItem += (_, e) => { using var back = new SolidBrush(e.Item.Selected ? Theme.Accent : Theme.Panel); e.Graphics.FillRectangle(back, e.Bounds); TextRenderer.DrawText(e.Graphics, e.SubItem.Text, list.Font, e.Bounds, Theme.Text, TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis); };
         var top = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
