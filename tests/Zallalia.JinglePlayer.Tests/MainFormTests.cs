@@ -70,6 +70,9 @@ public sealed class MainFormTests : IDisposable
         Assert.True(form.DispatchHotkey(Keys.Control | Keys.J, false));
         Assert.True(audio.IsPlaying(cart.Id));
         Assert.Equal("Sweepers (1)", Tabs.TabPages[1].Text);
+        var escape = Message.Create(form.Handle, 0x100, (IntPtr)Keys.Escape, IntPtr.Zero);
+        Assert.True(form.PreFilterMessage(ref escape));
+        Assert.False(audio.IsPlaying(cart.Id));
     }
 
     [Fact]
