@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Host stand-in for Windows at start: gives Mono's emulated registry the MachineGuid that Windows
 # keeps in HKLM\SOFTWARE\Microsoft\Cryptography (derived once from /etc/machine-id; an existing
-# value stays), then starts the built player under Mono. Build first (see README).
+# value stays), then builds the player and starts it under Mono.
 set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
 exe="$root/src/bin/${CONFIGURATION:-Debug}/net48/Zallalia.JinglePlayer.exe"
@@ -12,6 +12,6 @@ if ! grep -qs 'name="MachineGuid"' "$keydir/values.xml"; then
   mkdir -p "$keydir"
   printf '<values>\n<value name="MachineGuid" type="string">%s</value>\n</values>\n' "$guid" > "$keydir/values.xml"
 fi
-[ -f "$exe" ] || dotnet build "$root/src/Zallalia.JinglePlayer.csproj" -c "${CONFIGURATION:-Debug}"
+dotnet build "$root/src/Zallalia.JinglePlayer.csproj" -c "${CONFIGURATION:-Debug}" -v q -nologo -clp:ErrorsOnly >&2
 export MONO_IOMAP="${MONO_IOMAP:-all}"
 exec mono "$exe" "$@"
