@@ -6,30 +6,8 @@ namespace Zallalia.JinglePlayer.Tests;
 
 public sealed class AudioEngineTests : IDisposable
 {
-    /// <summary>The sound card: the test pulls the mix from it, 48 kHz stereo frames at a time.</summary>
-    private sealed class Sink : IWavePlayer
-    {
-        private IWaveProvider? mix;
-        public float Volume { get; set; }
-        public PlaybackState PlaybackState { get; private set; }
-        public WaveFormat OutputWaveFormat => mix!.WaveFormat;
-        public event EventHandler<StoppedEventArgs>? PlaybackStopped { add { } remove { } }
-        public void Init(IWaveProvider provider) => mix = provider;
-        public void Play() => PlaybackState = PlaybackState.Playing;
-        public void Pause() { }
-        public void Stop() => PlaybackState = PlaybackState.Stopped;
-        public void Dispose() { }
-        public float[] Pull(int frames)
-        {
-            var bytes = new byte[frames * 8];
-            var samples = new float[mix!.Read(bytes, 0, bytes.Length) / 4];
-            Buffer.BlockCopy(bytes, 0, samples, 0, samples.Length * 4);
-            return samples;
-        }
-    }
-
     private readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "zjp-audio-" + Guid.NewGuid().ToString("N"))).FullName;
-    private readonly Sink sink = new();
+    private readonly TestSink sink = new();
     private readonly AudioEngine audio;
 
     public AudioEngineTests() { audio = new(sink); audio.SetMaster(1); }

@@ -4,26 +4,15 @@ using Zallalia.JinglePlayer.Models;
 using Zallalia.JinglePlayer.Services;
 using Zallalia.JinglePlayer.UI;
 
+using static Zallalia.JinglePlayer.Tests.ControlTree;
+
 namespace Zallalia.JinglePlayer.Tests;
 
 public sealed class MainFormTests : IDisposable
 {
-    private sealed class Sink : IWavePlayer
-    {
-        public float Volume { get; set; }
-        public PlaybackState PlaybackState { get; private set; }
-        public WaveFormat OutputWaveFormat => WaveFormat.CreateIeeeFloatWaveFormat(48_000, 2);
-        public event EventHandler<StoppedEventArgs>? PlaybackStopped { add { } remove { } }
-        public void Init(IWaveProvider provider) { }
-        public void Play() => PlaybackState = PlaybackState.Playing;
-        public void Pause() { }
-        public void Stop() => PlaybackState = PlaybackState.Stopped;
-        public void Dispose() { }
-    }
-
     private readonly string folder = Path.Combine(Path.GetTempPath(), "zjp-form-" + Guid.NewGuid().ToString("N"));
     private readonly Profile profile = new() { ConfirmDelete = false, AutoSave = false };
-    private readonly AudioEngine audio = new(new Sink());
+    private readonly AudioEngine audio = new(new TestSink());
     private readonly MainForm form;
 
     public MainFormTests()
@@ -35,7 +24,6 @@ public sealed class MainFormTests : IDisposable
 
     public void Dispose() { form.Dispose(); if (Directory.Exists(folder)) Directory.Delete(folder, true); }
 
-    private static IEnumerable<Control> All(Control control) => control.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
     private void Click(string caption) => All(form).OfType<Button>().First(b => b.Text == caption).PerformClick();
     private TabControl Tabs => All(form).OfType<TabControl>().Single();
 
@@ -134,7 +122,7 @@ public sealed class MainFormTests : IDisposable
         for (var i = 0; i < 200 && !File.Exists(file); i++) { Application.DoEvents(); Thread.Sleep(10); }
         var saved = new ProfileStore(folder).Load(out _);
         Assert.Equal(["Sweepers", "Station IDs"], saved.Banks.Select(b => b.Name));
-        using var next = new MainForm(saved, new ProfileStore(folder), null, new AudioEngine(new Sink()));
+        using var next = new MainForm(saved, new ProfileStore(folder), null, new AudioEngine(new TestSink()));
         Assert.Equal("Station IDs", All(next).OfType<TabControl>().Single().SelectedTab!.Text);
     }
 }

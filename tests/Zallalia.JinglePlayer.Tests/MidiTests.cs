@@ -2,6 +2,8 @@ using Zallalia.JinglePlayer.Models;
 using Zallalia.JinglePlayer.Services;
 using static Zallalia.JinglePlayer.Models.MidiMessageType;
 
+using static Zallalia.JinglePlayer.Tests.ControlTree;
+
 namespace Zallalia.JinglePlayer.Tests;
 
 public sealed class MidiTests
@@ -132,8 +134,6 @@ public sealed class MidiTests
         backend.Input!.Fail();
         Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref backend.Opens) == 3, 5000));
     });
-
-    private static IEnumerable<Control> All(Control control) => control.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
 
     [Fact]
     public void MappedMessageReachesItsActionThroughHandleMidi()

@@ -9,24 +9,8 @@ namespace Zallalia.JinglePlayer.Tests;
 
 public sealed class PlaylistTests : IDisposable
 {
-    /// <summary>The sound card: the test pulls the mix from it.</summary>
-    private sealed class Sink : IWavePlayer
-    {
-        private IWaveProvider? mix;
-        public float Volume { get; set; }
-        public PlaybackState PlaybackState { get; private set; }
-        public WaveFormat OutputWaveFormat => mix!.WaveFormat;
-        public event EventHandler<StoppedEventArgs>? PlaybackStopped { add { } remove { } }
-        public void Init(IWaveProvider provider) => mix = provider;
-        public void Play() => PlaybackState = PlaybackState.Playing;
-        public void Pause() { }
-        public void Stop() => PlaybackState = PlaybackState.Stopped;
-        public void Dispose() { }
-        public void Pull(double seconds) { var bytes = new byte[(int)(seconds * 48_000) * 8]; mix!.Read(bytes, 0, bytes.Length); }
-    }
-
     private readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "zjp-playlist-" + Guid.NewGuid().ToString("N"))).FullName;
-    private readonly Sink sink = new();
+    private readonly TestSink sink = new();
     private readonly AudioEngine audio;
     private readonly PlaylistController playlist;
     private readonly List<string> errors = [];
@@ -91,16 +75,16 @@ public sealed class PlaylistTests : IDisposable
         playlist.SetAutoPlay(true);
         await playlist.PlayAsync();
         playlist.Pause();
-        sink.Pull(.5);
+        sink.Pull(24_000);
         Assert.Equal(("PAUSED", 0.0), (playlist.Status(a), playlist.Playback.ElapsedSeconds));
         await playlist.PlayAsync();
         Assert.Equal("PLAYING", playlist.Status(a));
 
-        sink.Pull(.5);
+        sink.Pull(24_000);
         playlist.Poll();
         Assert.Equal(b.Id, playlist.CurrentId);
         while (playlist.Loading) await Task.Delay(10);
-        sink.Pull(.5);
+        sink.Pull(24_000);
         playlist.Poll();
         Assert.Null(playlist.CurrentId);
         Assert.True(a.Played && b.Played);

@@ -8,23 +8,14 @@ using Zallalia.JinglePlayer.Models;
 using Zallalia.JinglePlayer.Services;
 using Zallalia.JinglePlayer.UI;
 
+using static Zallalia.JinglePlayer.Tests.ControlTree;
+
 namespace Zallalia.JinglePlayer.Tests;
 
 public sealed class ProppFrexxTests : IDisposable
 {
-    /// <summary>An output that always plays and never reads, so a voice ends only when a test reads it.</summary>
-    private sealed class Sink : IWavePlayer
-    {
-        public float Volume { get; set; }
-        public PlaybackState PlaybackState => PlaybackState.Playing;
-        public WaveFormat OutputWaveFormat => Voice().WaveFormat;
-        public event EventHandler<StoppedEventArgs>? PlaybackStopped { add { } remove { } }
-        public void Init(IWaveProvider p) { } public void Play() { } public void Pause() { } public void Stop() { } public void Dispose() { }
-    }
-
     private static AudioEngine.Voice Voice() => new(new float[4], WaveFormat.CreateIeeeFloatWaveFormat(48_000, 2), 1);
     private static long End(AudioEngine.Voice voice) { voice.Read(new float[4], 0, 4); return voice.Completion.FinishedAt; }
-    private static IEnumerable<Control> All(Control control) => control.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
 
     private readonly TcpListener listener = new(IPAddress.Loopback, 0);
     private readonly string folder = Path.Combine(Path.GetTempPath(), "zjp-pf-" + Guid.NewGuid().ToString("N"));
@@ -89,7 +80,7 @@ public sealed class ProppFrexxTests : IDisposable
         Serve();
         var allowed = true;
         using var service = new ExternalActionService(log) { PlaybackPermission = () => allowed };
-        using var audio = new AudioEngine(new Sink());
+        using var audio = new AudioEngine(new TestSink());
         var followUp = new CartFollowUp(audio, service.Execute);
         followUp.Arm(Guid.NewGuid(), null, "standby-1");
         var settings = new ProppFrexxSettings { Enabled = true, Port = Port, ProtectedPassword = PasswordStore.Protect("geheim42") };
@@ -114,7 +105,7 @@ public sealed class ProppFrexxTests : IDisposable
     [Fact]
     public void FollowUpStartsOnlyAfterTheNaturalEnd()
     {
-        using var audio = new AudioEngine(new Sink());
+        using var audio = new AudioEngine(new TestSink());
         List<string> sent = [];
         var followUp = new CartFollowUp(audio, sent.Add);
         var (carts, voices) = (new Guid[5].Select(_ => Guid.NewGuid()).ToArray(), new int[5].Select(_ => Voice()).ToArray());
