@@ -12,13 +12,17 @@ internal static class Compat
 {
     private static readonly ConditionalWeakTable<TextBox, Label> Placeholders = new();
     private static readonly bool Mono = Type.GetType("Mono.Runtime") is not null;
+    private static int screenDpi;
 
-    /// <summary>The control's DPI: DeviceDpi on Windows; Mono's WinForms lacks it, so its screen DPI there.</summary>
+    /// <summary>
+    /// The control's DPI: DeviceDpi on Windows; Mono's WinForms lacks it, so the screen DPI there,
+    /// read once, as painting asks for it many times a second.
+    /// </summary>
     public static int Dpi(Control control)
     {
         if (!Mono) return DeviceDpi(control);
-        using var graphics = control.CreateGraphics();
-        return (int)Math.Round(graphics.DpiX);
+        if (screenDpi == 0) { using var graphics = control.CreateGraphics(); screenDpi = (int)Math.Round(graphics.DpiX); }
+        return screenDpi;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
