@@ -15,7 +15,7 @@ public sealed class ProfileStore
   warning=null;
   if(!File.Exists(FilePath))return new();
   try{return Read(FilePath);}
-  catch(Exception ex)when(ex is IOException or UnauthorizedAccessException or JsonException or InvalidDataException)
+  catch(Exception ex)when(ex is IOException or UnauthorizedAccessException or JsonException or InvalidDataException or System.Text.DecoderFallbackException)
   {
    warning="Instellingen konden niet worden gelezen. "+ex.Message;
    // The unreadable file is copied aside before any fallback, so a later Save, which replaces

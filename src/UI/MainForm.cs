@@ -147,7 +147,7 @@ internal sealed class MainForm : Form, IMessageFilter
         playlistToggle = Theme.Button("Playlist", TogglePlaylist, true);
         toolbar.Controls.Add(playlistToggle);
         toolbar.Controls.Add(Theme.Button("Android", () => RunDialog(ShowAndroidRemote)));
-        var licenseButton = Theme.Button("Demo / Activeren", () => { if (license != null) { using var dialog = new DemoLicenseDialog(license); dialog.ShowDialog(this); } }, true);
+        var licenseButton = Theme.Button("Demo / Activeren", () => RunDialog(() => { if (license != null) { using var dialog = new DemoLicenseDialog(license); dialog.ShowDialog(this); } }), true);
         toolbar.Controls.Add(licenseButton);
         // StopAll fires only on the transition from allowed to not allowed, not on every tick
         // while blocked.
@@ -163,7 +163,7 @@ internal sealed class MainForm : Form, IMessageFilter
             if (++checkpointTicks >= 30) { checkpointTicks = 0; try { license.Checkpoint(); } catch { Report("Activatietijd kon niet worden opgeslagen. Controleer opslagruimte."); } }
         };
         licenseTimer.Start();
-        updateButton = Theme.Button("Updates", ShowUpdates);
+        updateButton = Theme.Button("Updates", () => RunDialog(ShowUpdates));
         updateButton.AutoSize = false;
         updateButton.Width = 170;
         updateButton.Height = 38;
@@ -186,7 +186,7 @@ internal sealed class MainForm : Form, IMessageFilter
         var sideHeader = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Panel };
         var sideTitle = new Label { Text = "Playlist", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(10, 0, 0, 0) };
         var sideClose = Theme.Button("×", TogglePlaylist);
-        sideClose.Dock = DockStyle.Right; sideClose.AutoSize = false; sideClose.Width = 38; sideClose.MinimumSize = Size.Empty; sideClose.AccessibleName = "Playlist verbergen";
+        sideClose.Dock = DockStyle.Right; sideClose.AutoSize = false; sideClose.MinimumSize = Size.Empty; sideClose.Width = 38; sideClose.Padding = Padding.Empty; sideClose.AccessibleName = "Playlist verbergen";
         sideHeader.Controls.Add(sideTitle); sideHeader.Controls.Add(sideClose);
         playlist.Changed += () => sideTitle.Text = "Playlist (" + playlist.Items.Count + ")";
         sidePanel.Controls.Add(sideHeader, 0, 0);
@@ -235,7 +235,7 @@ internal sealed class MainForm : Form, IMessageFilter
         // another; the list is snapshotted because banks can change during the awaits.
         Shown += async (_, _) =>
         {
-            if (license is not null && !license.CanPlay) { using var dialog = new DemoLicenseDialog(license); dialog.ShowDialog(this); }
+            if (license is not null && !license.CanPlay) RunDialog(() => { using var dialog = new DemoLicenseDialog(license); dialog.ShowDialog(this); });
             if (warning is not null) Report(warning);
             // An engine passed in may already have an open output; it is only opened here when not
             // ready.

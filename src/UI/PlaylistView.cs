@@ -53,6 +53,7 @@ internal sealed class PlaylistView : UserControl
         // Choosing rows selects the focused one in the controller, or else the first chosen.
         list.SelectedIndexChanged += (_, _) => { if (quiet || list.SelectedItems.Count == 0) return; playlist.Select(Id(list.FocusedItem is { Selected: true } focused ? focused : list.SelectedItems[0])); UpdateStatus(); };
         list.MouseDoubleClick += (_, e) => { if (list.GetItemAt(e.X, e.Y) is { } row) Do(() => playlist.PlayAsync(Id(row))); };
+        list.MouseDown += (_, _) => list.Focus();
         list.KeyDown += (_, e) =>
         {
             if (!e.Control || e.KeyCode != Keys.A) return;

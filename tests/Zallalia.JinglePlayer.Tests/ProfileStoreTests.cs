@@ -35,11 +35,17 @@ public sealed class ProfileStoreTests : IDisposable
     public void DamagedProfileIsSetAsideAndTheBackupRestored()
     {
         SavedTwice(p => p.Banks[0].Name = "Tweede");
-        File.WriteAllText(Store.FilePath, "{ kapot");
-        var loaded = Store.Load(out var warning);
-        Assert.Contains("Back-up hersteld.", warning);
-        Assert.Equal("Station IDs", loaded.Banks[0].Name);
-        Assert.Single(Directory.GetFiles(folder, "profile.json.damaged-*"));
+        string? warning = null;
+        // Broken JSON, and bytes that are not UTF-8 at all.
+        foreach (var damage in new[] { "{ kapot"u8.ToArray(), [0xFF, 0xFE, 0x00, 0x01, .. "garbage"u8] })
+        {
+            foreach (var copy in Directory.GetFiles(folder, "profile.json.damaged-*")) File.Delete(copy);
+            File.WriteAllBytes(Store.FilePath, damage);
+            var loaded = Store.Load(out warning);
+            Assert.Contains("Back-up hersteld.", warning);
+            Assert.Equal("Station IDs", loaded.Banks[0].Name);
+            Assert.Single(Directory.GetFiles(folder, "profile.json.damaged-*"));
+        }
         File.Delete(Store.FilePath + ".bak");
         Assert.Contains("nieuw profiel", Store.Load(out warning).Banks.Count == 6 ? warning : "");
     }
