@@ -151,6 +151,15 @@ public sealed class MidiTests
             profile.Midi.Enabled = false;
             HandleMidi(0x0007B0); HandleMidi(0x6407B0);
             Assert.Same(profile.Banks[1], tabs.SelectedTab!.Tag);
+            // Nor does it act while the Updates box is open.
+            profile.Midi.Enabled = true; HandleMidi(0x0007B0); form.Show();
+            var ticked = false;
+            using var timer = new System.Windows.Forms.Timer { Interval = 200 };
+            timer.Tick += (_, _) => { timer.Stop(); ticked = true; HandleMidi(0x6407B0); Application.OpenForms.Cast<Form>().Last(f => f != form).Close(); };
+            timer.Start();
+            All(form).OfType<Button>().First(b => b.Text == "Updates").PerformClick();
+            Assert.True(ticked);
+            Assert.Same(profile.Banks[1], tabs.SelectedTab!.Tag);
         }
         finally { Delete(folder); }
     }
