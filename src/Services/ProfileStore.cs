@@ -64,11 +64,11 @@ public sealed class ProfileStore
  {
   Directory.CreateDirectory(DirectoryPath);
   string backup=FilePath+".pre-1.4.0";
-  // Taken at most once and never overwritten; only a parseable file without a "Midi" property is
-  // copied.
+  // Taken at most once and never overwritten; only a parseable file whose root is an object without
+  // a "Midi" property is copied.
   if(File.Exists(FilePath)&&!File.Exists(backup))
   {
-   try{using var before=JsonDocument.Parse(File.ReadAllText(FilePath));if(!before.RootElement.TryGetProperty("Midi",out _))File.Copy(FilePath,backup);}
+   try{using var before=JsonDocument.Parse(File.ReadAllText(FilePath));if(before.RootElement.ValueKind==JsonValueKind.Object&&!before.RootElement.TryGetProperty("Midi",out _))File.Copy(FilePath,backup);}
    catch(JsonException){}
   }
   string temp=FilePath+".tmp";

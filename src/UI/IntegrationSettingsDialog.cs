@@ -58,9 +58,9 @@ internal sealed class IntegrationSettingsDialog : Form
         Row(general, "Tweede klik herstart cart", restart);
         Row(general, "Bevestiging bij verwijderen", confirm);
         Row(general, "Automatisch opslaan", autosave);
-        ComboBox banks = new() { DropDownStyle = ComboBoxStyle.DropDownList, DisplayMember = "Name" }; banks.DataSource = Draft.Banks;
-        // Falls back to the first bank when StartBankId matches none; Banks must not be empty, or
-        // indexing throws.
+        ComboBox banks = new() { DropDownStyle = ComboBoxStyle.DropDownList, DisplayMember = "Name", BindingContext = new() }; banks.DataSource = Draft.Banks;
+        // Its own BindingContext binds the list now, so the selection holds. Falls back to the first
+        // bank when StartBankId matches none; Banks must not be empty, or indexing throws.
         banks.SelectedItem = Draft.Banks.FirstOrDefault(b => b.Id == Draft.StartBankId) ?? Draft.Banks[0];
         banks.SelectedIndexChanged += (_, _) => Draft.StartBankId = ((Bank)banks.SelectedItem).Id;
         Row(general, "Startbank", banks);
@@ -270,7 +270,7 @@ internal sealed class IntegrationSettingsDialog : Form
     private void Edit()
     {
         MidiMapping? m = Selected(); if (m is null) return; manager.Learn = null;
-        using EditorDialog dialog = new("MIDI mapping wijzigen"); ComboBox type = dialog.Add("Type", new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, DataSource = Enum.GetValues<MidiMessageType>() }); type.SelectedItem = m.Type;
+        using EditorDialog dialog = new("MIDI mapping wijzigen"); ComboBox type = dialog.Add("Type", new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, BindingContext = new(), DataSource = Enum.GetValues<MidiMessageType>() }); type.SelectedItem = m.Type;
         NumericUpDown channel = dialog.Add("Kanaal (1-16)", new NumericUpDown { Minimum = 1, Maximum = 16, Value = m.Channel }); NumericUpDown number = dialog.Add("Note / CC (0-127)", new NumericUpDown { Minimum = 0, Maximum = 127, Value = m.Number }); NumericUpDown value = dialog.Add("Value (-1 = alle note-velocities)", new NumericUpDown { Minimum = -1, Maximum = 127, Value = m.Value });
         // On invalid input the same dialog reopens with the entered values still in place; Cancel
         // leaves the mapping unchanged.

@@ -9,6 +9,7 @@ internal static class Theme
     public static readonly Color Accent = Color.FromArgb(178, 31, 87);
     public static readonly Color Text = Color.FromArgb(236, 238, 243);
     public static readonly Color Muted = Color.FromArgb(155, 163, 179);
+    private static readonly Font BodyFont = new("Segoe UI", 10F);
 
     public static void Apply(Control control)
     {
@@ -16,8 +17,8 @@ internal static class Theme
         // children.
         control.BackColor = control is Form ? Background : Panel;
         control.ForeColor = Text;
-        // Every control receives its own new Font instance.
-        control.Font = new Font("Segoe UI", 10F);
+        // Every control shares the one font.
+        control.Font = BodyFont;
         foreach (Control child in control.Controls) Apply(child);
     }
 

@@ -124,5 +124,13 @@ public sealed class MainFormTests : IDisposable
         Assert.Equal(["Sweepers", "Station IDs"], saved.Banks.Select(b => b.Name));
         using var next = new MainForm(saved, new ProfileStore(folder), null, new AudioEngine(new TestSink()));
         Assert.Equal("Station IDs", All(next).OfType<TabControl>().Single().SelectedTab!.Text);
+        // The settings dialog shows the saved start bank and keeps it.
+        using var log = new IntegrationLog(folder);
+        using var midi = new MidiService(log);
+        using var external = new ExternalActionService(log);
+        using var settings = new IntegrationSettingsDialog(saved, midi, new MidiMappingManager(), external);
+        settings.Show();
+        Assert.Equal("Station IDs", ((Bank)All(settings).OfType<ComboBox>().Single(c => c.DisplayMember == "Name").SelectedItem!).Name);
+        Assert.Equal(saved.StartBankId, settings.Draft.StartBankId);
     }
 }

@@ -163,4 +163,33 @@ public sealed class MidiTests
         }
         finally { Delete(folder); }
     }
+
+    [Fact]
+    public void EditingAMappingKeepsWhatIsNotChanged()
+    {
+        var folder = TempFolder();
+        try
+        {
+            using var log = new IntegrationLog(folder);
+            using var midi = new MidiService(log);
+            using var external = new ExternalActionService(log);
+            var profile = new Profile(); profile.Midi.Mappings.Add(Map(ControlChange, 7, 100));
+            using var dialog = new Zallalia.JinglePlayer.UI.IntegrationSettingsDialog(profile, midi, new MidiMappingManager(), external);
+            dialog.Show();
+            All(dialog).OfType<TabControl>().Single().SelectedIndex = 2;
+            All(dialog).OfType<ListView>().Single().Items[0].Selected = true;
+            using var timer = new System.Windows.Forms.Timer { Interval = 200 };
+            timer.Tick += (_, _) =>
+            {
+                timer.Stop(); var editor = Application.OpenForms.Cast<Form>().Last();
+                All(editor).OfType<NumericUpDown>().Single(n => n.Maximum == 127 && n.Minimum == 0).Value = 8;
+                All(editor).OfType<Button>().First(b => b.Text == "Opslaan").PerformClick();
+            };
+            timer.Start();
+            All(dialog).OfType<Button>().First(b => b.Text == "Wijzigen").PerformClick();
+            var edited = Assert.Single(dialog.Draft.Midi.Mappings);
+            Assert.Equal((ControlChange, 8, 100), (edited.Type, edited.Number, edited.Value));
+        }
+        finally { Delete(folder); }
+    }
 }

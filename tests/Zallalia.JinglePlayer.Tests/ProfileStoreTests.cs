@@ -62,6 +62,11 @@ public sealed class ProfileStoreTests : IDisposable
         Store.Save(profile);
         Assert.DoesNotContain("\"Midi\"", File.ReadAllText(Store.FilePath + ".pre-1.4.0"));
         Assert.Contains("\"Midi\"", File.ReadAllText(Store.FilePath));
+        // Valid JSON whose root is no object is no older profile: Load opens a new one and Save stores it.
+        File.Delete(Store.FilePath + ".pre-1.4.0");
+        File.WriteAllText(Store.FilePath, "[1]");
+        Store.Save(Store.Load(out _));
+        Assert.Equal(6, Store.Load(out _).Banks.Count);
     }
 
     [Fact]
