@@ -59,8 +59,9 @@ internal sealed class IntegrationSettingsDialog : Form
         Row(general, "Bevestiging bij verwijderen", confirm);
         Row(general, "Automatisch opslaan", autosave);
         ComboBox banks = new() { DropDownStyle = ComboBoxStyle.DropDownList, DisplayMember = "Name", BindingContext = new() }; banks.DataSource = Draft.Banks;
-        // Its own BindingContext binds the list now, so the selection holds. Falls back to the first
-        // bank when StartBankId matches none; Banks must not be empty, or indexing throws.
+        // Its own BindingContext binds the list at once, before the dialog is shown, so the selection
+        // below holds. Falls back to the first bank when StartBankId matches none; Banks must not be
+        // empty, or indexing throws.
         banks.SelectedItem = Draft.Banks.FirstOrDefault(b => b.Id == Draft.StartBankId) ?? Draft.Banks[0];
         banks.SelectedIndexChanged += (_, _) => Draft.StartBankId = ((Bank)banks.SelectedItem).Id;
         Row(general, "Startbank", banks);
