@@ -21,20 +21,20 @@ public static class BundledJingles
         }
         // Any cart with a file, name or hotkey counts as in use, and then a new bank is added
         // instead of overwriting the first.
-        bool localBank = profile.Banks.Any(b => b.Carts.Any(
+        bool addBank = profile.Banks.Any(b => b.Carts.Any(
             c => c.FilePath.Length > 0 || c.Name.Length > 0 || c.Hotkey != 0));
-        var bank = localBank ? new Bank { Name = "Zallalia" } : profile.Banks[0];
+        var bank = addBank ? new Bank { Name = "Zallalia" } : profile.Banks[0];
         var previous = bank.Carts.Take(2).ToArray();
         for (int i = 0; i < names.Length; i++)
             bank.Carts[i] = new Cart { Name = Path.GetFileNameWithoutExtension(names[i]), FilePath = Path.Combine(folder, names[i]) };
-        if (localBank) profile.Banks.Add(bank);
+        if (addBank) profile.Banks.Add(bank);
         profile.BundledJinglesInstalled = true;
         try { store.Save(profile); }
         catch
         {
             // Restore flag, bank and carts so a retry starts from the prior state.
             profile.BundledJinglesInstalled = false;
-            if (localBank) profile.Banks.Remove(bank);
+            if (addBank) profile.Banks.Remove(bank);
             else for (int i = 0; i < previous.Length; i++) bank.Carts[i] = previous[i];
             throw;
         }

@@ -24,14 +24,14 @@ internal sealed class CartFollowUp(AudioEngine audio, Action<string> execute)
         foreach (var item in pending.ToArray())
         {
             var p = item.Value;
-            var (ended, endedAt) = p.Voice.Completion;
-            // A set ended flag, a changed StopGeneration or revision, or unready output drops the
+            var (stopped, finishedAt) = p.Voice.Completion;
+            // A set stopped flag, a changed StopGeneration or revision, or unready output drops the
             // entry unrun. Otherwise the action fires once stamp is twice RequestedLatencyMs past
-            // endedAt, for example 200 ms at 100 ms.
-            if (ended || p.Generation != audio.StopGeneration
+            // finishedAt, for example 200 ms at 100 ms.
+            if (stopped || p.Generation != audio.StopGeneration
                 || p.Revision != audio.CartRevision(item.Key) || !audio.OutputReady)
                 pending.Remove(item.Key);
-            else if (endedAt >= 0 && unchecked(stamp - endedAt) >= audio.RequestedLatencyMs * 2L)
+            else if (finishedAt >= 0 && unchecked(stamp - finishedAt) >= audio.RequestedLatencyMs * 2L)
             {
                 pending.Remove(item.Key);
                 execute(p.Action);

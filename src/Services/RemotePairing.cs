@@ -24,7 +24,7 @@ internal static class RemoteIdentityStore
     /// sees a half-written file. The finally block removes the temp file if the write or move
     /// fails.
     /// </summary>
-    public static void Save(string? path, RemoteIdentityData data) { if (path is null) return; Directory.CreateDirectory(Path.GetDirectoryName(path)!); var o = path + "." + Guid.NewGuid().ToString("N") + ".tmp"; try { File.WriteAllText(o, PasswordStore.Protect(JsonSerializer.Serialize(data))); File.Move(o, path, true); } finally { if (File.Exists(o)) File.Delete(o); } }
+    public static void Save(string? path, RemoteIdentityData data) { if (path is null) return; Directory.CreateDirectory(Path.GetDirectoryName(path)!); var temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp"; try { File.WriteAllText(temp, PasswordStore.Protect(JsonSerializer.Serialize(data))); File.Move(temp, path, true); } finally { if (File.Exists(temp)) File.Delete(temp); } }
 }
 internal sealed class RemotePairing
 {
@@ -52,5 +52,5 @@ internal sealed class RemotePairing
     /// must lie in (0, N), and 512 hex digits covers the 2048-bit group. Success closes the code so
     /// it cannot pair twice.
     /// </summary>
-    public string Finish(string? id, string? a, string? proof) { lock (gate) { if (id is null || a is null || proof is null) throw new InvalidOperationException("Ongeldig koppelbewijs."); if (!attempts.Remove(id, out var attempt) || clock() >= attempt.Expires) throw new InvalidOperationException("Koppelpoging verlopen."); if (a.Length is < 1 or > 512 || proof.Length is < 1 or > 64 || !a.All(Uri.IsHexDigit) || !proof.All(Uri.IsHexDigit)) throw new InvalidOperationException("Ongeldig koppelbewijs."); var A = new BigInteger(a, 16); if (A.SignValue <= 0 || A.CompareTo(Group.N) >= 0) throw new InvalidOperationException("Ongeldig koppelbewijs."); attempt.Server.CalculateSecret(A); if (!attempt.Server.VerifyClientEvidenceMessage(new BigInteger(proof, 16))) throw new InvalidOperationException("Koppelcode klopt niet."); var root = attempt.Server.CalculateServerEvidenceMessage().ToString(16); Close(); return root; } }
+    public string Finish(string? id, string? a, string? proof) { lock (gate) { if (id is null || a is null || proof is null) throw new InvalidOperationException("Ongeldig koppelbewijs."); if (!attempts.Remove(id, out var attempt) || clock() >= attempt.Expires) throw new InvalidOperationException("Koppelpoging verlopen."); if (a.Length is < 1 or > 512 || proof.Length is < 1 or > 64 || !a.All(Uri.IsHexDigit) || !proof.All(Uri.IsHexDigit)) throw new InvalidOperationException("Ongeldig koppelbewijs."); var A = new BigInteger(a, 16); if (A.SignValue <= 0 || A.CompareTo(Group.N) >= 0) throw new InvalidOperationException("Ongeldig koppelbewijs."); attempt.Server.CalculateSecret(A); if (!attempt.Server.VerifyClientEvidenceMessage(new BigInteger(proof, 16))) throw new InvalidOperationException("Koppelcode klopt niet."); var evidence = attempt.Server.CalculateServerEvidenceMessage().ToString(16); Close(); return evidence; } }
 }

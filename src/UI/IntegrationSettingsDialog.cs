@@ -101,9 +101,9 @@ internal sealed class IntegrationSettingsDialog : Form
         {
             // Slot numbers are 1-based in the label, for example the third cart reads "<bank> / 3
             // <cart>".
-            Cart cart = bank.Carts[no]; string id = $"{bank.Name} / {no + 1} {cart.Name}";
-            choices.Add(new(PlayerAction.CartTrigger, cart.Id, "Cart starten: " + id));
-            choices.Add(new(PlayerAction.CartStop, cart.Id, "Fade-out / stop cart: " + id));
+            Cart cart = bank.Carts[no]; string label = $"{bank.Name} / {no + 1} {cart.Name}";
+            choices.Add(new(PlayerAction.CartTrigger, cart.Id, "Cart starten: " + label));
+            choices.Add(new(PlayerAction.CartStop, cart.Id, "Fade-out / stop cart: " + label));
         }
         actions.DataSource = choices; FlowLayoutPanel learn = new() { Width = 730, Height = 46 }; learn.Controls.Add(actions); learn.Controls.Add(Theme.Button("Nieuwe Learn", () => BeginLearn(null))); page.Controls.Add(learn); page.Controls.Add(learnStatus);
         mappings.Columns.Add("ACTIE", 335); mappings.Columns.Add("KANAAL", 70); mappings.Columns.Add("TYPE", 85); mappings.Columns.Add("NOTE/CC", 85); mappings.Columns.Add("VALUE", 65);
