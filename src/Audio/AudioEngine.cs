@@ -343,11 +343,10 @@ public sealed class AudioEngine : IDisposable
     /// </summary>
     internal sealed class Limiter(ISampleProvider source) : ISampleProvider
     {
-        private ISampleProvider inner = source;
-        public WaveFormat WaveFormat => inner.WaveFormat;
+        public WaveFormat WaveFormat => source.WaveFormat;
         public int Read(float[] buffer, int offset, int count)
         {
-            int read = inner.Read(buffer, offset, count);
+            int read = source.Read(buffer, offset, count);
             for (int i = offset; i < offset + read; i++)
                 buffer[i] = Math.Clamp(buffer[i], -1f, 1f);
             return read;
@@ -369,7 +368,6 @@ public sealed class AudioEngine : IDisposable
         public Voice(float[] data, WaveFormat format, float volume)
         { 
             (this.data, this.format, Volume) = (data, format, volume);
-            sync = new();
             fadeRemaining = -1;
         }
         internal (bool Stopped, long FinishedAt) Completion
@@ -381,8 +379,8 @@ public sealed class AudioEngine : IDisposable
         public double Progress { get { lock (sync) return position / (double)data.Length; } }
         /// <summary>
         /// Zero or less cuts at once. Otherwise a linear fade starts, and a second Stop during a
-        /// fade does not restart it. Example: 500 ms × 96 = 48,000 values, which is 0.25 s per
-        /// channel pair... stereo 0.5 s.
+        /// fade does not restart it. Example: 500 ms × 96 = 48,000 values, which is 0.5 s of
+        /// 48 kHz stereo.
         /// </summary>
         public void Stop(int milliseconds)
         {

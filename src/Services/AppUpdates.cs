@@ -148,7 +148,7 @@ internal static class AppUpdates
             // An entry is rejected if it escapes the root, names a drive or stream with ':', has a
             // Unix mode marking a symbolic link, or resolves to a path already seen.
             if (!target.StartsWith(root, StringComparison.OrdinalIgnoreCase) || entry.FullName.Contains(':')
-                || ((ushort)((entry.ExternalAttributes >> 16) & 0xF000) == 0xA000) || !seen.Add(target))
+                || (((entry.ExternalAttributes >> 16) & 0xF000) == 0xA000) || !seen.Add(target))
                 throw new InvalidDataException("Onveilig pad in update.");
             total += entry.Length;
             // entry.Length is the declared uncompressed size, and the total is limited to 3 GiB
@@ -193,7 +193,7 @@ internal static class AppUpdates
             // Directory entries have an empty Name and carry no content to hash.
             if (entry.Name.Length == 0) continue;
             var target = Path.GetFullPath(Path.Combine(stage, entry.FullName));
-            if (!target.StartsWith(root, StringComparison.OrdinalIgnoreCase) || entry.FullName.Contains(':') || ((ushort)((entry.ExternalAttributes >> 16) & 0xF000) == 0xA000))
+            if (!target.StartsWith(root, StringComparison.OrdinalIgnoreCase) || entry.FullName.Contains(':') || (((entry.ExternalAttributes >> 16) & 0xF000) == 0xA000))
                 throw new InvalidDataException("Onveilig stagingpad.");
             // Every ancestor up to the drive root is checked, so no junction or symbolic link
             // anywhere redirects the staged path.

@@ -471,10 +471,10 @@ internal sealed class MainForm : Form, IMessageFilter
         }
         foreach (var view in views.Values)
         {
-            var e = playbackStates[view.Cart.Id];
+            var playback = playbackStates[view.Cart.Id];
             // Loading takes precedence over a stored failure, which in turn takes precedence over
             // ready, empty or pending.
-            view.SetPlayback(e, loading.Contains(view.Cart.Id) ? "Laden…" : failures.GetValueOrDefault(view.Cart.Id) ?? (e.Loaded ? "READY" : view.Cart.FilePath.Length == 0 ? "EMPTY" : "Laden…"));
+            view.SetPlayback(playback, loading.Contains(view.Cart.Id) ? "Laden…" : failures.GetValueOrDefault(view.Cart.Id) ?? (playback.Loaded ? "READY" : view.Cart.FilePath.Length == 0 ? "EMPTY" : "Laden…"));
         }
     }
     private void StopAll()
@@ -632,7 +632,6 @@ internal sealed class MainForm : Form, IMessageFilter
             // The device is only reopened when it differs from the current one or the output is
             // not ready.
             if (id != audio.CurrentOutputDeviceId || !audio.OutputReady) audio.SetOutput(id);
-            profile.OutputDeviceId = id;
             return true;
         }
         catch (Exception exception)
