@@ -38,7 +38,7 @@ public class MidiIn : IDisposable
     private int fd;
     private volatile bool running;
     private Thread? reader;
-    private int status, count, data1;
+    private int status, dataBytes, data1;
     public event EventHandler<MidiInMessageEventArgs>? MessageReceived;
     public event EventHandler<MidiInMessageEventArgs>? ErrorReceived;
 
@@ -102,12 +102,12 @@ public class MidiIn : IDisposable
     {
         if (b >= 0xF8) return;
         if (b >= 0xF0) { status = 0; return; }
-        if (b >= 0x80) { status = b; count = 0; return; }
+        if (b >= 0x80) { status = b; dataBytes = 0; return; }
         if (status == 0) return;
         var size = (status & 0xE0) == 0xC0 ? 1 : 2;
-        if (++count == 1) data1 = b;
-        if (count < size) return;
-        count = 0;
+        if (++dataBytes == 1) data1 = b;
+        if (dataBytes < size) return;
+        dataBytes = 0;
         MessageReceived?.Invoke(this, new(status | data1 << 8 | (size == 2 ? b << 16 : 0)));
     }
 }

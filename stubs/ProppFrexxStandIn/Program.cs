@@ -30,7 +30,7 @@ async Task Serve(TcpClient client)
         while (true)
         {
             int end;
-            while ((end = Terminator(pending)) < 0)
+            while ((end = IndexOfTerminator(pending)) < 0)
             {
                 int n = await stream.ReadAsync(buffer);
                 if (n == 0) { Console.WriteLine($"{peer} closed the connection"); return; }
@@ -64,7 +64,7 @@ string Standby(bool start, string argument)
     return "OK";
 }
 
-static int Terminator(List<byte> data)
+static int IndexOfTerminator(List<byte> data)
 {
     for (int i = 0; i + 3 < data.Count; i++)
         if (data[i] == 13 && data[i + 1] == 10 && data[i + 2] == 13 && data[i + 3] == 10) return i;

@@ -14,7 +14,7 @@ namespace Zallalia.JinglePlayer.Tests;
 
 public sealed class AndroidRemoteTests
 {
-    readonly string identity = Path.Combine(Path.GetTempPath(), "zjp-remote-" + Guid.NewGuid().ToString("N"), "remote-identity.dat");
+    readonly string identityFile = Path.Combine(Path.GetTempPath(), "zjp-remote-" + Guid.NewGuid().ToString("N"), "remote-identity.dat");
     int runs;
 
     /// <summary>A dispatch as MainForm gives it: stale sessions refused, otherwise the action is carried out.</summary>
@@ -22,7 +22,7 @@ public sealed class AndroidRemoteTests
     {
         AndroidRemoteServer? server = null;
         server = new AndroidRemoteServer(0, (command, _) => Task.FromResult(command.Session != server!.Session ? new RemoteReply(409, "Opdracht vervallen")
-            : new RemoteReply(200, command.Action + " " + Interlocked.Increment(ref runs))), IPAddress.Loopback, null, identity);
+            : new RemoteReply(200, command.Action + " " + Interlocked.Increment(ref runs))), IPAddress.Loopback, null, identityFile);
         return server;
     }
 

@@ -41,9 +41,9 @@ public sealed class AudioEngineTests : IDisposable
         Assert.InRange(audio.GetPlayback(wav.Id).DurationSeconds, .99, 1.01);
         Assert.InRange(audio.GetPlayback(mp3.Id).DurationSeconds, 1.45, 1.55);
 
-        var text = Path.Combine(folder, "text.wav");
-        File.WriteAllText(text, "geen audio");
-        await Assert.ThrowsAnyAsync<Exception>(() => audio.LoadAsync(new Cart { Id = wav.Id, FilePath = text }));
+        var textFile = Path.Combine(folder, "text.wav");
+        File.WriteAllText(textFile, "geen audio");
+        await Assert.ThrowsAnyAsync<Exception>(() => audio.LoadAsync(new Cart { Id = wav.Id, FilePath = textFile }));
         Assert.InRange(audio.GetPlayback(wav.Id).DurationSeconds, .99, 1.01);
     }
 

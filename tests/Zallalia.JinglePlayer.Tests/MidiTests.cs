@@ -25,35 +25,35 @@ public sealed class MidiTests
     [Fact]
     public void NotesFireOnARiseAndControlChangesOnAChangeToTheirValue()
     {
-        var m = new MidiMappingManager();
+        var manager = new MidiMappingManager();
         var any = Map(NoteOn, 60, -1); var soft = Map(NoteOn, 61, 40); var knob = Map(ControlChange, 7, 100);
         MidiMapping[] all = [any, soft, knob];
-        Assert.Same(any, Assert.Single(m.Receive(0x7F3C90, all)));
-        Assert.Empty(m.Receive(0x503C90, all));
-        Assert.Empty(m.Receive(0x003C80, all));
-        Assert.Same(any, Assert.Single(m.Receive(0x013C90, all)));
-        Assert.Empty(m.Receive(0x7F3D90, all));
-        Assert.Empty(m.Receive(0x003D90, all));
-        Assert.Same(soft, Assert.Single(m.Receive(0x283D90, all)));
-        Assert.Same(knob, Assert.Single(m.Receive(0x6407B0, all)));
-        Assert.Empty(m.Receive(0x6407B0, all));
-        Assert.Empty(m.Receive(0x0007B0, all));
-        Assert.Same(knob, Assert.Single(m.Receive(0x6407B0, all)));
-        Assert.Empty(m.Receive(0x6407B1, all));
+        Assert.Same(any, Assert.Single(manager.Receive(0x7F3C90, all)));
+        Assert.Empty(manager.Receive(0x503C90, all));
+        Assert.Empty(manager.Receive(0x003C80, all));
+        Assert.Same(any, Assert.Single(manager.Receive(0x013C90, all)));
+        Assert.Empty(manager.Receive(0x7F3D90, all));
+        Assert.Empty(manager.Receive(0x003D90, all));
+        Assert.Same(soft, Assert.Single(manager.Receive(0x283D90, all)));
+        Assert.Same(knob, Assert.Single(manager.Receive(0x6407B0, all)));
+        Assert.Empty(manager.Receive(0x6407B0, all));
+        Assert.Empty(manager.Receive(0x0007B0, all));
+        Assert.Same(knob, Assert.Single(manager.Receive(0x6407B0, all)));
+        Assert.Empty(manager.Receive(0x6407B1, all));
     }
 
     [Fact]
     public void LearnTakesTheNextSignalThatWouldFireAndDispatchesNothing()
     {
-        var m = new MidiMappingManager(); MidiSignal? learned = null; m.Learn = s => learned = s;
+        var manager = new MidiMappingManager(); MidiSignal? learned = null; manager.Learn = s => learned = s;
         MidiMapping[] all = [Map(ControlChange, 7, 100)];
-        Assert.Empty(m.Receive(0x0007B0, all));
+        Assert.Empty(manager.Receive(0x0007B0, all));
         Assert.Null(learned);
-        Assert.Empty(m.Receive(0x6407B0, all));
+        Assert.Empty(manager.Receive(0x6407B0, all));
         Assert.Equal(new MidiSignal(ControlChange, 1, 7, 100), learned);
-        Assert.Null(m.Learn);
-        m.Receive(0x0007B0, all);
-        Assert.Single(m.Receive(0x6407B0, all));
+        Assert.Null(manager.Learn);
+        manager.Receive(0x0007B0, all);
+        Assert.Single(manager.Receive(0x6407B0, all));
     }
 
     [Fact]
@@ -144,18 +144,17 @@ public sealed class MidiTests
             var store = new ProfileStore(folder); var profile = store.Load(out _);
             profile.Midi = new() { Enabled = true, Mappings = [Map(ControlChange, 7, 100, action: PlayerAction.NextBank)] };
             using var form = new Zallalia.JinglePlayer.UI.MainForm(profile, store, null);
-            void HandleMidi(int raw) => form.HandleMidi(raw);
             var tabs = All(form).OfType<TabControl>().Single(t => t.SelectedTab?.Tag is Bank);
-            HandleMidi(0x6407B0);
+            form.HandleMidi(0x6407B0);
             Assert.Same(profile.Banks[1], tabs.SelectedTab!.Tag);
             profile.Midi.Enabled = false;
-            HandleMidi(0x0007B0); HandleMidi(0x6407B0);
+            form.HandleMidi(0x0007B0); form.HandleMidi(0x6407B0);
             Assert.Same(profile.Banks[1], tabs.SelectedTab!.Tag);
             // Nor does it act while the Updates box is open.
-            profile.Midi.Enabled = true; HandleMidi(0x0007B0); form.Show();
+            profile.Midi.Enabled = true; form.HandleMidi(0x0007B0); form.Show();
             var ticked = false;
             using var timer = new System.Windows.Forms.Timer { Interval = 200 };
-            timer.Tick += (_, _) => { timer.Stop(); ticked = true; HandleMidi(0x6407B0); Application.OpenForms.Cast<Form>().Last(f => f != form).Close(); };
+            timer.Tick += (_, _) => { timer.Stop(); ticked = true; form.HandleMidi(0x6407B0); Application.OpenForms.Cast<Form>().Last(f => f != form).Close(); };
             timer.Start();
             All(form).OfType<Button>().First(b => b.Text == "Updates").PerformClick();
             Assert.True(ticked);
